@@ -1,0 +1,13 @@
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+
+namespace GALRANO.Host
+{
+    [Transaction(TransactionMode.Manual)]
+    public class Slot04 : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+            => Launcher.RunSlot(4, data, ref message, elements);
+    }
+}
