@@ -1,0 +1,16 @@
+/*
+ * Revit command that hands slot 7 and all its arguments, message included by reference, to
+ * Launcher.RunSlot.
+ */
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+
+namespace GALRANO.Host;
+
+[Transaction(TransactionMode.Manual)]
+public class Slot07 : IExternalCommand
+{
+    public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+        => Launcher.RunSlot(7, data, ref message, elements);
+}

@@ -1,0 +1,16 @@
+/*
+ * Revit command that hands slot 10 and all its arguments, message included by reference, to
+ * Launcher.RunSlot.
+ */
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+
+namespace GALRANO.Host;
+
+[Transaction(TransactionMode.Manual)]
+public class Slot10 : IExternalCommand
+{
+    public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+        => Launcher.RunSlot(10, data, ref message, elements);
+}

@@ -1,0 +1,16 @@
+/*
+ * Revit command that hands slot 12 and all its arguments, message included by reference, to
+ * Launcher.RunSlot.
+ */
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+
+namespace GALRANO.Host;
+
+[Transaction(TransactionMode.Manual)]
+public class Slot12 : IExternalCommand
+{
+    public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+        => Launcher.RunSlot(12, data, ref message, elements);
+}
