@@ -214,8 +214,11 @@ namespace GALRANO.Host
             return ex.Message;
         }
 
+        /// <summary>读网站上的文本；file: 地址（本地或共享目录的镜像）直接读文件。</summary>
         public static async Task<string> ReadTextAsync(string url)
         {
+            var u = new Uri(url);
+            if (u.IsFile) return await NetCompat.ReadAllTextAsync(u.LocalPath);
             using (var r = await Http.GetAsync(url))
             {
                 r.EnsureSuccessStatusCode();
@@ -225,6 +228,8 @@ namespace GALRANO.Host
 
         public static async Task<byte[]> ReadBytesAsync(string url)
         {
+            var u = new Uri(url);
+            if (u.IsFile) return await NetCompat.ReadAllBytesAsync(u.LocalPath);
             using (var r = await Http.GetAsync(url))
             {
                 r.EnsureSuccessStatusCode();

@@ -73,6 +73,17 @@ namespace GALRANO.Host.Tests
         }
 
         [Fact]
+        public async Task AFileUrlIsReadFromDiskWithItsPackagesBesideIt()
+        {
+            Publish("1.0.0", "v1");
+            PointStoreAt(new Uri(Site + "/").AbsoluteUri);
+
+            var m = await Store.InstallFromCatalogAsync((await Store.FetchCatalogAsync()).Single());
+
+            Assert.Equal("1.0.0", m.Version);
+        }
+
+        [Fact]
         public async Task ASiteThatDoesNotAnswerIsDescribed()
         {
             Dispose();  // the stand-in is stopped, so nothing listens on its port
