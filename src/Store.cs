@@ -2,8 +2,8 @@
  * The plugins on disk and the official site. Each plugin lives in PluginsDir\<id> with its
  * manifest.json; which ones are disabled and which ribbon slot each holds are kept in state.json
  * under Root, so an update that replaces a plugin's folder keeps both. The site's catalog,
- * download counts and packages are read over HTTP from the URLs in config.json, whose defaults
- * are the official site.
+ * download counts and packages are read over HTTP (or from disk, for file: URLs) from the URLs in
+ * config.json, whose defaults are the official site.
  */
 using System;
 using System.Collections.Generic;
