@@ -55,10 +55,9 @@ namespace Autodesk.Revit.UI
     public class UIControlledApplication
     {
         public ControlledApplication ControlledApplication { get; } = new ControlledApplication();
-        public List<string> Tabs { get; } = new List<string>();
         public List<RibbonPanel> Panels { get; } = new List<RibbonPanel>();
 
-        public void CreateRibbonTab(string tabName) { Tabs.Add(tabName); }
+        public void CreateRibbonTab(string tabName) { }
 
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
@@ -90,14 +89,8 @@ namespace Autodesk.Revit.UI
 
     public class PushButtonData : RibbonItemData
     {
-        public PushButtonData(string name, string text, string assemblyName, string className)
-        {
-            Name = name; Text = text; AssemblyName = assemblyName; ClassName = className;
-        }
-        public string Name { get; }
+        public PushButtonData(string name, string text, string assemblyName, string className) { Text = text; }
         public string Text { get; }
-        public string AssemblyName { get; }
-        public string ClassName { get; }
     }
 
     public abstract class RibbonItem
@@ -109,8 +102,7 @@ namespace Autodesk.Revit.UI
 
     public class PushButton : RibbonItem
     {
-        public PushButton(PushButtonData data) { ItemText = data.Text; ToolTip = data.ToolTip; ClassName = data.ClassName; }
-        public string ClassName { get; }
+        public PushButton(PushButtonData data) { ItemText = data.Text; ToolTip = data.ToolTip; }
         // Typed object here: a field of a WPF type would stop this class from loading under Mono.
         public object Image { get; set; }
         public object LargeImage { get; set; }
