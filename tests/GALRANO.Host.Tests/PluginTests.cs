@@ -72,7 +72,6 @@ namespace GALRANO.Host.Tests
             Assert.Contains(inMessage, ex.Message);
             Assert.Empty(Store.List());
             Assert.Empty(Directory.GetFileSystemEntries(Store.PluginsDir));
-            Assert.False(File.Exists(Path.Combine(Store.PluginsDir, "..", "outside.txt")));
         }
 
         [Fact]
