@@ -104,7 +104,11 @@ namespace GALRANO.Host
                 try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://pluginhub.example") { UseShellExecute = true }); }
                 catch (System.Exception ex) { Flash("打开官网失败：" + ex.Message); }
             };
-            site.MouseRightButtonUp += (_, _) => { Clipboard.SetText("https://pluginhub.example"); Flash("已复制官网地址：https://pluginhub.example"); };
+            site.MouseRightButtonUp += (_, _) =>
+            {
+                try { Clipboard.SetText("https://pluginhub.example"); Flash("已复制官网地址：https://pluginhub.example"); }
+                catch (System.Exception ex) { Flash("复制官网地址失败：" + ex.Message); }
+            };
             var tabRow = new DockPanel();
             DockPanel.SetDock(site, Dock.Right);
             tabRow.Children.Add(site);
@@ -217,7 +221,7 @@ namespace GALRANO.Host
             var q = _search.Text.Trim();
             var shown = _catalog.Where(c => q.Length == 0 ||
                 (c.Name + c.Id + c.Summary).Contains(q, System.StringComparison.OrdinalIgnoreCase)).ToList();
-            if (shown.Count == 0) { _list.Children.Add(Empty("商店里暂时没有可安装的插件。")); return; }
+            if (shown.Count == 0) { _list.Children.Add(Empty(_catalog.Count == 0 ? "商店里暂时没有可安装的插件。" : "没有匹配的插件。")); return; }
 
             foreach (var c in shown)
             {
@@ -300,7 +304,9 @@ namespace GALRANO.Host
                 if (catErr != null && hostErr != null)
                     Flash("检查更新失败（无法连接网站）：" + catErr);
                 else if (updates == 0 && !hostNew)
-                    Flash($"已是最新：宿主 v{HostUpdater.Current}，插件无可用更新。");
+                    Flash(catErr != null ? $"宿主已是最新 v{HostUpdater.Current}；插件检查更新失败：{catErr}"
+                        : hostErr != null ? "插件无可用更新；宿主检查更新失败：" + hostErr
+                        : $"已是最新：宿主 v{HostUpdater.Current}，插件无可用更新。");
                 else
                     Flash((hostNew ? "宿主有新版本；" : "") + (updates > 0 ? $"{updates} 个插件可更新。" : ""));
             }

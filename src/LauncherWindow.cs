@@ -197,10 +197,10 @@ namespace GALRANO.Host
             // selecting the text by hand.
             siteLink.MouseRightButtonUp += (_, _) =>
             {
-                // Clipboard.SetText can throw when another process holds the clipboard, and
-                // nothing here catches that.
-                Clipboard.SetText("https://gartafen.com");
-                Flash("已复制官网地址：https://gartafen.com");
+                // Clipboard.SetText can throw when another process holds the clipboard; that is
+                // only reported in the status bar.
+                try { Clipboard.SetText("https://gartafen.com"); Flash("已复制官网地址：https://gartafen.com"); }
+                catch (Exception ex) { Flash("复制官网地址失败：" + ex.Message); }
             };
 
             // The link is docked right before the tab strip is added, so the tabs fill the left
@@ -389,7 +389,7 @@ namespace GALRANO.Host
                 || StringCompat.Contains(c.Name + c.Id + c.Summary, q, StringComparison.OrdinalIgnoreCase)).ToList();
             if (items.Count == 0)
             {
-                _list.Children.Add(Empty("商店里暂时没有可安装的插件。"));
+                _list.Children.Add(Empty(_catalog.Count == 0 ? "商店里暂时没有可安装的插件。" : "没有匹配的插件。"));
                 return;
             }
             foreach (var c in items)
@@ -549,12 +549,14 @@ namespace GALRANO.Host
                 var summary = new List<string>();
                 var have = PluginUpdates().Count;
                 var hostNewer = _hostRelease != null && HostUpdater.IsNewer(_hostRelease.Version);
-                // An error is shown only when both checks fail; if one succeeds, the summary
-                // reports whatever that one found.
+                // When both checks fail only the error is shown; when one fails, "up to date" names
+                // only the check that succeeded and gives the other one's error.
                 if (catErr != null && hostErr != null)
                     Flash("检查更新失败（无法连接网站）：" + catErr);
                 else if (have == 0 && !hostNewer)
-                    Flash(string.Format("已是最新：宿主 v{0}，插件无可用更新。", HostUpdater.Current));
+                    Flash(catErr != null ? string.Format("宿主已是最新 v{0}；插件检查更新失败：{1}", HostUpdater.Current, catErr)
+                        : hostErr != null ? "插件无可用更新；宿主检查更新失败：" + hostErr
+                        : string.Format("已是最新：宿主 v{0}，插件无可用更新。", HostUpdater.Current));
                 else
                     Flash((hostNewer ? "宿主有新版本；" : "") + (have > 0 ? string.Format("{0} 个插件可更新。", have) : ""));
             }
