@@ -81,22 +81,7 @@ namespace GALRANO.Host
             {
                 using (var ms = new MemoryStream(zip))
                 using (var arc = new ZipArchive(ms, ZipArchiveMode.Read))
-                {
-                    // The trailing separator keeps a sibling such as "host-1.2.0-net472x" from
-                    // passing the prefix test.
-                    string root = Path.GetFullPath(staging) + Path.DirectorySeparatorChar;
-                    foreach (var entry in arc.Entries)
-                    {
-                        if (string.IsNullOrEmpty(entry.Name)) continue;       // 目录项
-                        // An entry like "../x.dll" resolves outside the staging root and aborts
-                        // the whole staging.
-                        string dest = Path.GetFullPath(Path.Combine(staging, entry.FullName));
-                        if (!dest.StartsWith(root, StringComparison.OrdinalIgnoreCase))
-                            throw new InvalidDataException($"更新包含非法路径：{entry.FullName}");
-                        Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                        entry.ExtractToFile(dest, overwrite: true);
-                    }
-                }
+                    ExtractInto(arc, staging, "更新包");
                 // The package must put the DLL under GALRANO\ and the .addin file at its root,
                 // matching the layout beneath TargetDir.
                 string dll = Path.Combine(staging, "GALRANO", "GALRANO.Host.dll");
@@ -120,6 +105,27 @@ namespace GALRANO.Host
             File.WriteAllText(PendingPath, JsonSerializer.Serialize(pending, Json));
             progress?.Invoke($"v{rel.Version} 已下载，关闭 Revit 后自动安装。");
             return pending;
+        }
+
+        /// <summary>
+        /// Unpacks every file entry of a package (the host's or a plugin's) into folder.
+        /// </summary>
+        internal static void ExtractInto(ZipArchive arc, string folder, string package)
+        {
+            // The trailing separator keeps a sibling such as "host-1.2.0-net472x" from
+            // passing the prefix test.
+            string root = Path.GetFullPath(folder) + Path.DirectorySeparatorChar;
+            foreach (var entry in arc.Entries)
+            {
+                if (string.IsNullOrEmpty(entry.Name)) continue;       // 目录项
+                // An entry like "../x.dll" resolves outside the root and aborts the whole
+                // extraction.
+                string dest = Path.GetFullPath(Path.Combine(folder, entry.FullName));
+                if (!dest.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException($"{package}含非法路径：{entry.FullName}");
+                Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                entry.ExtractToFile(dest, overwrite: true);
+            }
         }
 
         public static PendingUpdate? Pending()

@@ -133,17 +133,7 @@ namespace GALRANO.Host
             {
                 string root = Path.GetFullPath(temp) + Path.DirectorySeparatorChar;
                 using (var arc = ZipFile.OpenRead(path))
-                {
-                    foreach (var entry in arc.Entries)
-                    {
-                        if (string.IsNullOrEmpty(entry.Name)) continue;
-                        string dest = Path.GetFullPath(Path.Combine(temp, entry.FullName));
-                        if (!dest.StartsWith(root, StringComparison.OrdinalIgnoreCase))
-                            throw new InvalidDataException("插件包含非法路径：" + entry.FullName);
-                        Directory.CreateDirectory(Path.GetDirectoryName(dest));
-                        entry.ExtractToFile(dest, true);
-                    }
-                }
+                    HostUpdater.ExtractInto(arc, temp, "插件包");
                 string mf = Path.Combine(temp, "manifest.json");
                 if (!File.Exists(mf)) throw new InvalidDataException("插件包里没有 manifest.json");
                 var m = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(mf));
