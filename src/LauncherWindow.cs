@@ -735,9 +735,9 @@ namespace GALRANO.Host
             var t = new ControlTemplate(typeof(Button)) { VisualTree = f };
             // The only visual state is disabled, which dims the whole button to 45% opacity; there
             // is no hover or pressed look.
-            var press = new Trigger { Property = IsEnabledProperty, Value = false };
-            press.Setters.Add(new Setter(OpacityProperty, 0.45));
-            t.Triggers.Add(press);
+            var disabled = new Trigger { Property = IsEnabledProperty, Value = false };
+            disabled.Setters.Add(new Setter(OpacityProperty, 0.45));
+            t.Triggers.Add(disabled);
             return t;
         }
 
