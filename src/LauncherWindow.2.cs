@@ -287,13 +287,13 @@ namespace GALRANO.Host
                 if (!silent) Flash("正在检查更新…");
                 var catTask = Task.Run(async () =>
                 {
-                    try { _catalog = await Store.FetchCatalogAsync(); _counts = await Store.FetchDownloadCountsAsync(); return (string)null; }
-                    catch (System.Exception ex) { return (string)Store.Describe(ex); }
+                    try { _catalog = await Store.FetchCatalogAsync(); _counts = await Store.FetchDownloadCountsAsync(); return null; }
+                    catch (System.Exception ex) { return Store.Describe(ex); }
                 });
                 var hostTask = Task.Run(async () =>
                 {
-                    try { _hostRelease = await HostUpdater.CheckAsync(); return (string)null; }
-                    catch (System.Exception ex) { return (string)Store.Describe(ex); }
+                    try { _hostRelease = await HostUpdater.CheckAsync(); return null; }
+                    catch (System.Exception ex) { return Store.Describe(ex); }
                 });
                 string catErr = await catTask;
                 string hostErr = await hostTask;

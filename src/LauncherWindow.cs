@@ -528,12 +528,12 @@ namespace GALRANO.Host
                 {
                     // The catalog and then the counts are fetched inside one task; a failure is
                     // returned as text instead of thrown, so the host check still completes.
-                    try { _catalog = await Store.FetchCatalogAsync(); _counts = await Store.FetchDownloadCountsAsync(); return (string)null; }
+                    try { _catalog = await Store.FetchCatalogAsync(); _counts = await Store.FetchDownloadCountsAsync(); return null; }
                     catch (Exception ex) { return Store.Describe(ex); }
                 });
                 var hostTask = System.Threading.Tasks.Task.Run(async () =>
                 {
-                    try { _hostRelease = await HostUpdater.CheckAsync(); return (string)null; }
+                    try { _hostRelease = await HostUpdater.CheckAsync(); return null; }
                     catch (Exception ex) { return Store.Describe(ex); }
                 });
                 // Both tasks are already running, so awaiting them one after the other still lets
@@ -546,7 +546,6 @@ namespace GALRANO.Host
                 UpdateBanner();
                 Render();
 
-                var summary = new List<string>();
                 var have = PluginUpdates().Count;
                 var hostNewer = _hostRelease != null && HostUpdater.IsNewer(_hostRelease.Version);
                 // When both checks fail only the error is shown; when one fails, "up to date" names
