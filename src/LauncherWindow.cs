@@ -11,8 +11,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
@@ -449,7 +451,7 @@ namespace GALRANO.Host
         /// On failure the catalog becomes an empty list rather than staying null, so the store
         /// shows "nothing to install" instead of waiting forever.
         /// </summary>
-        async System.Threading.Tasks.Task LoadCatalogAsync()
+        async Task LoadCatalogAsync()
         {
             Flash("正在读取商店…");
             try
@@ -513,7 +515,7 @@ namespace GALRANO.Host
 
         /// <summary>Fetches the plugin catalog, download counts and the latest
         /// host release, then refreshes the banner, the list and the status.</summary>
-        async System.Threading.Tasks.Task CheckAllAsync(bool silent)
+        async Task CheckAllAsync(bool silent)
         {
             // A second call while one is running returns at once without any message.
             if (_busy) return;
@@ -524,14 +526,14 @@ namespace GALRANO.Host
                 if (!silent) Flash("正在检查更新…");
 
                 // Catalog (plugins) in parallel with the host release.
-                var catTask = System.Threading.Tasks.Task.Run(async () =>
+                var catTask = Task.Run(async () =>
                 {
                     // The catalog and then the counts are fetched inside one task; a failure is
                     // returned as text instead of thrown, so the host check still completes.
                     try { _catalog = await Store.FetchCatalogAsync(); _counts = await Store.FetchDownloadCountsAsync(); return null; }
                     catch (Exception ex) { return Store.Describe(ex); }
                 });
-                var hostTask = System.Threading.Tasks.Task.Run(async () =>
+                var hostTask = Task.Run(async () =>
                 {
                     try { _hostRelease = await HostUpdater.CheckAsync(); return null; }
                     catch (Exception ex) { return Store.Describe(ex); }
@@ -590,7 +592,7 @@ namespace GALRANO.Host
             }
         }
 
-        async System.Threading.Tasks.Task StageHostAsync()
+        async Task StageHostAsync()
         {
             // Nothing to download until a check has returned a release.
             if (_hostRelease == null) return;
@@ -606,7 +608,7 @@ namespace GALRANO.Host
         /// Used by the per-row update button on the installed tab; the button stays disabled until
         /// Render replaces the row.
         /// </summary>
-        async System.Threading.Tasks.Task UpdateOneAsync(CatalogItem c, Button btn)
+        async Task UpdateOneAsync(CatalogItem c, Button btn)
         {
             btn.IsEnabled = false;
             Flash("正在更新「" + c.Name + "」…");
@@ -623,7 +625,7 @@ namespace GALRANO.Host
         /// The update list is taken once before the loop, so plugins changed meanwhile are not
         /// added; each item is installed in turn and one failure does not stop the rest.
         /// </summary>
-        async System.Threading.Tasks.Task UpdateAllAsync()
+        async Task UpdateAllAsync()
         {
             var todo = PluginUpdates();
             int ok = 0;
@@ -717,14 +719,14 @@ namespace GALRANO.Host
             // the button, so the colours set in MakeButton and StyleTab show through.
             var f = new FrameworkElementFactory(typeof(Border));
             f.SetValue(Border.CornerRadiusProperty, new CornerRadius(radius));
-            f.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding("Background")
-            { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
-            f.SetBinding(Border.BorderBrushProperty, new System.Windows.Data.Binding("BorderBrush")
-            { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
-            f.SetBinding(Border.BorderThicknessProperty, new System.Windows.Data.Binding("BorderThickness")
-            { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
-            f.SetBinding(Border.PaddingProperty, new System.Windows.Data.Binding("Padding")
-            { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
+            f.SetBinding(Border.BackgroundProperty, new Binding("Background")
+            { RelativeSource = RelativeSource.TemplatedParent });
+            f.SetBinding(Border.BorderBrushProperty, new Binding("BorderBrush")
+            { RelativeSource = RelativeSource.TemplatedParent });
+            f.SetBinding(Border.BorderThicknessProperty, new Binding("BorderThickness")
+            { RelativeSource = RelativeSource.TemplatedParent });
+            f.SetBinding(Border.PaddingProperty, new Binding("Padding")
+            { RelativeSource = RelativeSource.TemplatedParent });
             // Content is centred inside the rounded border.
             var content = new FrameworkElementFactory(typeof(ContentPresenter));
             content.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
