@@ -46,7 +46,7 @@ namespace GALRANO.Host
             // unparsable version gives null.
             string raw = await Store.ReadTextAsync(Store.LoadConfig().HostUpdateUrl);
             var rel = JsonSerializer.Deserialize<HostRelease>(raw, Json);
-            return rel != null && Version.TryParse(rel.Version, out _) ? rel! : null;
+            return rel != null && Version.TryParse(rel.Version, out _) ? rel : null;
         }
 
         /// <summary>下载、校验 SHA256、解压到暂存。不装——装由退出后的脚本做。</summary>

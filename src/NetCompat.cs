@@ -27,7 +27,7 @@ namespace GALRANO.Host
         {
             // A new hasher is created and disposed on every call, so no instance is shared between
             // threads.
-            using (var s = System.Security.Cryptography.SHA256.Create()) return s.ComputeHash(data);
+            using (var s = SHA256.Create()) return s.ComputeHash(data);
         }
 
         // net472 没有 char.IsAsciiLetterOrDigit。
@@ -98,6 +98,6 @@ namespace System.Runtime.CompilerServices
         /// <summary>
         /// Holds only the integer it was constructed with.
         /// </summary>
-        public RefSafetyRulesAttribute(int b) => Version = b;
+        public RefSafetyRulesAttribute(int version) => Version = version;
     }
 }
