@@ -1,4 +1,4 @@
-// The store tab's jobs through Store, against the site stand-in: catalog, download counts,
+// The store tab's calls through Store, against the site stand-in: catalog, download counts,
 // install and update from the catalog, and the refusals.
 using System;
 using System.Collections.Generic;
